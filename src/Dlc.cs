@@ -135,6 +135,26 @@ public static class Dlc
         catch (IOException) { return false; }
     }
 
+    /// <summary>Installs each package lying loose in the DLC folder in place, as the package of
+    /// that name. One that fails to install stays as it was.</summary>
+    public static void UnpackLoose()
+    {
+        if (!Directory.Exists(Paths.Dlc)) return;
+        foreach (var file in Directory.GetFiles(Paths.Dlc).Where(LooksLikePackage))
+        {
+            // The package's folder takes the file's name, so the file moves aside first.
+            string aside = Path.Combine(Paths.User, "dlc-unpacking", Path.GetFileName(file));
+            Directory.CreateDirectory(Path.GetDirectoryName(aside)!);
+            File.Move(file, aside, true);
+            try
+            {
+                Stfs.Install(aside, Paths.Dlc, mod: false);
+                File.Delete(aside);
+            }
+            catch (Exception) { File.Move(aside, file); }
+        }
+    }
+
     /// <summary>Installs packages into the game's DLC folder. A file that
     /// cannot be installed is skipped and listed with the reason.</summary>
     public static (int Installed, List<string> Skipped) Add(IEnumerable<string> files, bool mods)

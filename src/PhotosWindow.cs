@@ -22,7 +22,7 @@ static class PhotosWindow
 
         var area = main.MainMonitor.WorkArea;
         var win = Web.Create("Photos - Forza Motorsport 2 ReGPU", "photos.html",
-            Math.Min(1400, area.Width - 40), Math.Min(860, area.Height - 60), 800, 500, owner: main);
+            Math.Min(1400, area.Width - 40), Math.Min(860, area.Height - 60), 800, 500, parent: main);
         new Bridge(win);
         // Clearing _open lets the next Show build a new window. Returning false lets the close go
         // ahead.

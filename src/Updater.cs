@@ -25,6 +25,9 @@ public static class Updater
 
     static readonly HttpClient Http = MakeClient();
 
+    // The API's base address: FM2_GITHUB_API when set and not empty.
+    static readonly string Api = Environment.GetEnvironmentVariable("FM2_GITHUB_API") is { Length: > 0 } api ? api : "https://api.github.com";
+
     static HttpClient MakeClient()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
@@ -59,7 +62,7 @@ public static class Updater
     public static async Task<Release?> LatestAsync()
     {
         using var doc = JsonDocument.Parse(await Http.GetStringAsync(
-            $"https://api.github.com/repos/{Repo}/releases/latest"));
+            $"{Api}/repos/{Repo}/releases/latest"));
         var r = doc.RootElement;
 
         var tag = r.GetProperty("tag_name").GetString() ?? "";

@@ -39,7 +39,7 @@ public static class Paths
         // build\tu\fm2.exe, else uses the launcher's parent.
         for (DirectoryInfo? d = new(AppContext.BaseDirectory); d != null; d = d.Parent)
             if (File.Exists(Path.Combine(d.FullName, "build", "tu", "fm2.exe")) || File.Exists(Path.Combine(d.FullName, "fm2.exe")))
-                return d.FullName;
+                return Path.TrimEndingDirectorySeparator(d.FullName);
         return Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, ".."));
     }
 }
