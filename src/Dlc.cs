@@ -129,8 +129,7 @@ public static class Dlc
             var head = new byte[4];
             // A file yielding fewer than four bytes is not a package. "CON " ends with a space.
             if (stream.Read(head, 0, 4) != 4) return false;
-            string magic = Encoding.ASCII.GetString(head);
-            return magic is "LIVE" or "PIRS" or "CON ";
+            return Stfs.IsMagic(Encoding.ASCII.GetString(head));
         }
         catch (IOException) { return false; }
     }

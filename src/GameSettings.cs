@@ -26,13 +26,15 @@ public sealed class GameSettings
     public int WheelRotation { get; set; } = 900;
     public bool WheelReverse { get; set; }
 
-    static readonly PropertyInfo[] Properties = typeof(GameSettings).GetProperties();
-
-    static string Key(PropertyInfo p) => Regex.Replace(p.Name, "(?<!^)([A-Z])", "_$1").ToLowerInvariant();
+    // Each property by its key, WheelStrength under wheel_strength.
+    static readonly Dictionary<string, PropertyInfo> Properties = typeof(GameSettings).GetProperties()
+        .ToDictionary(p => Regex.Replace(p.Name, "(?<!^)([A-Z])", "_$1").ToLowerInvariant());
 
     static List<string> Lines() => File.Exists(Paths.SettingsFile) ? File.ReadAllLines(Paths.SettingsFile).ToList() : [];
 
     static string KeyOf(string line) => line.IndexOf('=') is var eq and > 0 ? line[..eq].Trim() : "";
+
+    static string ValueOf(string line) => line[(line.IndexOf('=') + 1)..].Trim();
 
     /// <summary>A missing file, key or unreadable value keeps the default.</summary>
     public static GameSettings Load()
@@ -40,9 +42,8 @@ public sealed class GameSettings
         var s = new GameSettings();
         foreach (string line in Lines())
         {
-            var p = Properties.FirstOrDefault(p => Key(p) == KeyOf(line));
-            string v = line[(line.IndexOf('=') + 1)..].Trim();
-            if (p == null) continue;
+            if (!Properties.TryGetValue(KeyOf(line), out var p)) continue;
+            string v = ValueOf(line);
             if (p.PropertyType == typeof(string)) p.SetValue(s, v);
             else if (p.PropertyType == typeof(bool)) p.SetValue(s, v is "1" or "true");
             else if (int.TryParse(v, out int n)) p.SetValue(s, n);
@@ -53,14 +54,14 @@ public sealed class GameSettings
     public void Save()
     {
         var lines = Lines();
-        foreach (var p in Properties)
-            Set(lines, Key(p), p.GetValue(this) is bool b ? (b ? "1" : "0") : p.GetValue(this)?.ToString() ?? "");
+        foreach (var (key, p) in Properties)
+            Set(lines, key, p.GetValue(this) switch { bool b => b ? "1" : "0", var v => v?.ToString() ?? "" });
         Write(lines);
     }
 
     /// <summary>A raw key's value, "" when it is absent.</summary>
     public static string Value(string key)
-        => Lines().Where(l => KeyOf(l) == key).Select(l => l[(l.IndexOf('=') + 1)..].Trim()).FirstOrDefault() ?? "";
+        => Lines().Where(l => KeyOf(l) == key).Select(ValueOf).FirstOrDefault() ?? "";
 
     public static void SetValue(string key, string value)
     {

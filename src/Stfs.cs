@@ -9,7 +9,7 @@ public sealed class Stfs : IDisposable
 {
     const int Block = 0x1000, Group = 0xAA, Group1 = 0x70E4;
 
-    public sealed record Entry(string Path, bool Directory, long Size, int FirstBlock, int Blocks, bool Consecutive);
+    public sealed record Entry(string Path, bool Directory, long Size, int FirstBlock, bool Consecutive);
 
     readonly FileStream _file;
     readonly int _sex, _separation;
@@ -30,7 +30,7 @@ public sealed class Stfs : IDisposable
             var head = new byte[0x491];
             int got = _file.ReadAtLeast(head, head.Length, throwOnEndOfStream: false);
             string magic = Encoding.ASCII.GetString(head, 0, Math.Min(4, got));
-            if (magic is not ("CON " or "LIVE" or "PIRS") || got < head.Length)
+            if (!IsMagic(magic) || got < head.Length)
                 throw new InvalidDataException("That file isn't an Xbox 360 content package.");
             ContentType = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(0x344));
             TitleId = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(0x360));
@@ -47,6 +47,9 @@ public sealed class Stfs : IDisposable
             throw;
         }
     }
+
+    /// <summary>The magic words a package starts with.</summary>
+    internal static bool IsMagic(string magic) => magic is "CON " or "LIVE" or "PIRS";
 
     static int Int24(byte[] b, int at) => b[at] | b[at + 1] << 8 | b[at + 2] << 16;
 
@@ -93,7 +96,7 @@ public sealed class Stfs : IDisposable
 
     void ReadTable(int blocks, int block)
     {
-        var raw = new List<(string Name, int Flags, int Blocks, int First, int Parent, long Size)>();
+        var raw = new List<(string Name, int Flags, int First, int Parent, long Size)>();
         for (int i = 0; i < blocks; i++)
         {
             if (i > 0) block = Next(block);
@@ -102,7 +105,7 @@ public sealed class Stfs : IDisposable
             {
                 string name = Encoding.ASCII.GetString(data, e, 0x28).Split('\0')[0];
                 if (name.Length == 0) goto done;
-                raw.Add((name, data[e + 0x28], Int24(data, e + 0x29), Int24(data, e + 0x2F),
+                raw.Add((name, data[e + 0x28], Int24(data, e + 0x2F),
                     BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(e + 0x32)),
                     BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(e + 0x34))));
             }
@@ -113,7 +116,7 @@ public sealed class Stfs : IDisposable
         for (int i = 0; i < raw.Count; i++)
             if ((raw[i].Flags & 0x3F) != 0)
                 _entries.Add(new Entry(PathOf(i), (raw[i].Flags & 0x80) != 0, raw[i].Size, raw[i].First,
-                    raw[i].Blocks, (raw[i].Flags & 0x40) != 0));
+                    (raw[i].Flags & 0x40) != 0));
     }
 
     /// <summary>Every file and folder, with its path from the package's root.</summary>
@@ -130,11 +133,13 @@ public sealed class Stfs : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             using var output = File.Create(to);
             long left = e.Size;
-            for (int block = e.FirstBlock; left > 0; block = e.Consecutive ? block + 1 : Next(block))
+            for (int block = e.FirstBlock; left > 0;)
             {
                 int n = (int)Math.Min(Block, left);
                 output.Write(Read(Offset(block), n));
                 left -= n;
+                // the next block only while there is more to read
+                if (left > 0) block = e.Consecutive ? block + 1 : Next(block);
             }
         }
     }
