@@ -356,9 +356,11 @@ static class Profiles
     {
         NotRunning();
         // Only the first SavedPhotos found under the source's content is used.
-        string? savedSrc = Directory.GetDirectories(Path.Combine(Dir(from), "content"), "SavedPhotos", SearchOption.AllDirectories).FirstOrDefault();
+        string fromRoot = Path.Combine(Dir(from), "content");
+        if (!Directory.Exists(fromRoot)) return 0;
+        string? savedSrc = Directory.GetDirectories(fromRoot, "SavedPhotos", SearchOption.AllDirectories).FirstOrDefault();
         if (savedSrc is null) return 0;
-        string intoRoot = Path.Combine(Dir(into), "content");
+        string intoRoot = Directory.CreateDirectory(Path.Combine(Dir(into), "content")).FullName;
 
         // The other profile's own SavedPhotos, or a new one under an account
         // folder named like the source's.
@@ -400,10 +402,11 @@ static class Profiles
         try
         {
             using var archive = ZipFile.OpenRead(zip);
-            // The text before the first '/' of the first entry under "content" names the profile.
+            // The text before the first '/' of the first entry under "content", or of the
+            // "<name>/xuid" entry that every backup and export holds, names the profile.
             // An unreadable zip gives null, and ListBackups shows it as "?".
             string? inside = archive.Entries.Select(e => e.FullName.Replace('\\', '/'))
-                                            .FirstOrDefault(n => n.Contains("/content/"));
+                                            .FirstOrDefault(n => n.Contains("/content/") || n.Split('/') is [_, "xuid"]);
             return inside is null ? null : inside[..inside.IndexOf('/')];
         }
         catch { return null; }

@@ -41,6 +41,12 @@ public class ProfileTests
             Assert.Contains(zip.Entries, e => e.FullName.Replace('\\', '/') == "MaxPower/content/E000/SavedPhotos/photos/p1.jpg");
 
         Assert.Equal(1, Profiles.MergePhotos("MaxPower", "Back"));
+        // A profile made by Create holds only its pinned account until the game writes its save.
+        Profiles.Create("Never");
+        Assert.Equal("NeverBack", Profiles.Restore(Profiles.MakeBackup("Never").File, "NeverBack"));
+        Assert.Equal(Profiles.XuidOf("Never"), Profiles.XuidOf("NeverBack"));
+        Assert.Equal(0, Profiles.MergePhotos("Never", "MaxPower"));
+        Assert.Equal(1, Profiles.MergePhotos("MaxPower", "Never"));
         Assert.Equal("meta", File.ReadAllText(Path.Combine(Profiles.Root, "Back", "content", "E000", "SavedPhotos", "metadata", "p1.jpg (MaxPower 2)")));
 
         Profiles.SetActive("Back");
