@@ -20,9 +20,10 @@ if [ ${#need[@]} -gt 0 ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y --no-install-recommends "${need[@]}"
 fi
 
-# The launcher, published beside the game, with the career generator in its career folder.
+# The launcher, published beside the game, with the career generator in its career folder and the
+# mods folder a release ships its bundled packages in (empty here).
 dotnet publish "$checkout/src" -c Release -o "$root/launcher" -v quiet -nologo
-mkdir -p "$root/launcher/career"
+mkdir -p "$root/launcher/career" "$root/launcher/mods"
 cp "$stubs/career/random_events.py" "$root/launcher/career/"
 
 # The game's files.
