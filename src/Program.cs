@@ -11,12 +11,12 @@ public static class Program
         {
             Updater.CleanUp();
             Platform.DesktopEntry();
-            window = Web.Create("Forza Motorsport 2 ReGPU", "index.html", 1280, 860, 960, 640);
+            window = Web.Create("FM2 Launcher", "index.html", 1280, 860, 960, 640);
             new Bridge(window) { Controls = new BindingsHost(window) };
         }
         catch (Exception e)
         {
-            Platform.Error("Forza Motorsport 2 ReGPU", e.Message);
+            Platform.Error("FM2 Launcher", e.Message);
             return;
         }
         window.WaitForClose();
