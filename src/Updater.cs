@@ -195,6 +195,8 @@ public static class Updater
             files++;
         }
 
+        // The archive is closed first, since Windows won't delete a file that is still open.
+        z.Dispose();
         if (deleteZip) try { File.Delete(zipPath); } catch { }
         return new Applied(files, self);
     }

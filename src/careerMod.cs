@@ -113,7 +113,7 @@ public sealed class CareerMod
         p.WaitForExit();
         // The error message is the last line of stderr.
         if (p.ExitCode != 0) throw new InvalidOperationException(
-            stderr.Trim().Split('\n').LastOrDefault() ?? "the generator failed");
+            stderr.Trim().Split('\n', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "the generator failed");
         _ = stdout.Result;
     }
 
