@@ -38,10 +38,10 @@ public sealed class Bridge
     /// </summary>
     async void OnMessage(string text)
     {
-        JsonNode? a;
+        JsonNode? message;
         try
         {
-            a = JsonNode.Parse(text);
+            message = JsonNode.Parse(text);
         }
         catch
         {
@@ -50,17 +50,17 @@ public sealed class Bridge
 
         // Messages carrying "frame" belong to the controls page. Only "msg" is forwarded, and no
         // id or reply goes back.
-        if (a?["frame"] != null)
+        if (message?["frame"] != null)
         {
-            Controls?.OnMessage(a["msg"]);
+            Controls?.OnMessage(message["msg"]);
             return;
         }
 
         // A missing id or cmd falls back to 0 and "", so the page still gets a reply, here the
         // unknown-command error.
-        int id = a?["id"]?.GetValue<int>() ?? 0;
-        string cmd = a?["cmd"]?.GetValue<string>() ?? "";
-        JsonNode? args = a?["args"];
+        int id = message?["id"]?.GetValue<int>() ?? 0;
+        string cmd = message?["cmd"]?.GetValue<string>() ?? "";
+        JsonNode? args = message?["args"];
         try
         {
             // Every command gets exactly one reply with its id: ok with a result, or not ok with
@@ -68,9 +68,9 @@ public sealed class Bridge
             object? result = await Run(cmd, args);
             Post(new { id, ok = true, result });
         }
-        catch (Exception k)
+        catch (Exception e)
         {
-            Post(new { id, ok = false, error = k.Message });
+            Post(new { id, ok = false, error = e.Message });
         }
     }
 

@@ -12,7 +12,7 @@ public sealed class Cheats
 
     public bool Any => InfiniteCredits || GiveCredits > 0 || MaxLevel || AllCars;
 
-    static string File_(string folder) => Path.Combine(Profiles.Root, folder, "cheats.ini");
+    static string File(string folder) => Path.Combine(Profiles.Root, folder, "cheats.ini");
 
     /// <summary>
     /// A missing or unreadable file gives every cheat off.
@@ -22,7 +22,7 @@ public sealed class Cheats
         var cheats = new Cheats();
         try
         {
-            foreach (string line in System.IO.File.ReadAllLines(File_(folder)))
+            foreach (string line in System.IO.File.ReadAllLines(File(folder)))
             {
                 int at = line.IndexOf('=');
                 if (at < 0) continue;
@@ -47,7 +47,7 @@ public sealed class Cheats
     {
         // Negative amounts become 0, which doesn't count toward Any.
         GiveCredits = Math.Clamp(GiveCredits, 0, 999999999);
-        string file = File_(folder);
+        string file = File(folder);
         if (!Any)
         {
             if (System.IO.File.Exists(file)) System.IO.File.Delete(file);

@@ -61,10 +61,10 @@ public static class Dlc
             catch (Exception) { }
         }
         // career mods are installed through their own installer
-        foreach (var play in CareerMod.All)
-            if (!removed.Contains(play.Id) && CareerMod.Available && !play.IsInstalled)
-                try { play.Install(); }
-                catch (Exception e) { File.AppendAllText(Path.Combine(Paths.User, "random_events_error.txt"), $"install {play.Id}: {e.Message}\n"); }
+        foreach (var mod in CareerMod.All)
+            if (!removed.Contains(mod.Id) && CareerMod.Available && !mod.IsInstalled)
+                try { mod.Install(); }
+                catch (Exception e) { File.AppendAllText(Path.Combine(Paths.User, "random_events_error.txt"), $"install {mod.Id}: {e.Message}\n"); }
     }
 
     private static List<Pack> ListAll(bool mods)
@@ -104,9 +104,9 @@ public static class Dlc
         // at most one of a career mod and its counterpart is switched on
         if (enabled)
         {
-            var play = CareerMod.All.FirstOrDefault(m => m.Id == id);
+            var mod = CareerMod.All.FirstOrDefault(m => m.Id == id);
             // The recursive call passes false, so it never recurses further.
-            if (play != null && play.Other.IsEnabled) SetEnabled(play.Other.Id, false);
+            if (mod != null && mod.Other.IsEnabled) SetEnabled(mod.Other.Id, false);
         }
 
         var (from, to) = enabled ? (Paths.DlcDisabled, Paths.Dlc) : (Paths.Dlc, Paths.DlcDisabled);

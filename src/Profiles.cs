@@ -317,13 +317,13 @@ static class Profiles
             }
 
             string into = Path.Combine(Root, FolderName(name));
-            string destino = Path.Combine(into, "content", "00000001", "ForzaProfile");
-            Directory.CreateDirectory(destino);
+            string target = Path.Combine(into, "content", "00000001", "ForzaProfile");
+            Directory.CreateDirectory(target);
             try
             {
-                stfs.Extract(destino);
+                stfs.Extract(target);
                 // File.Delete ignores a missing file.
-                File.Delete(Path.Combine(destino, "journal"));   // it was open on a console
+                File.Delete(Path.Combine(target, "journal"));   // it was open on a console
                 File.WriteAllText(Path.Combine(into, "content", "00000001", "ForzaProfile.title"),
                                   name, new UnicodeEncoding(false, false));
                 File.WriteAllText(Path.Combine(into, "xuid"), real + "\n");

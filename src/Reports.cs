@@ -16,14 +16,14 @@ public static class Reports
         public string InstallId { get; set; } = "";
         public DateTime LastSentLog { get; set; }
 
-        static string File_ => Path.Combine(Paths.User, "reports.ini");
+        static string File => Path.Combine(Paths.User, "reports.ini");
 
         /// <summary>The install's id is made on the first load and saved at once.</summary>
         public static Options Load()
         {
             var o = new Options();
-            if (File.Exists(File_))
-                foreach (string line in File.ReadAllLines(File_))
+            if (System.IO.File.Exists(File))
+                foreach (string line in System.IO.File.ReadAllLines(File))
                 {
                     string[] kv = line.Split('=', 2);
                     if (kv.Length < 2) continue;
@@ -49,7 +49,7 @@ public static class Reports
         public void Save()
         {
             Directory.CreateDirectory(Paths.User);
-            File.WriteAllText(File_, $"share_logs={(ShareLogs ? 1 : 0)}\nnotice_shown={(NoticeShown ? 1 : 0)}\n"
+            System.IO.File.WriteAllText(File, $"share_logs={(ShareLogs ? 1 : 0)}\nnotice_shown={(NoticeShown ? 1 : 0)}\n"
                 + $"install_id={InstallId}\nlast_sent_log={LastSentLog.ToString("o", CultureInfo.InvariantCulture)}\n");
         }
     }
