@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
+using Photino.NET;
 
 namespace FM2Launcher;
 
@@ -21,11 +22,11 @@ public sealed class BindingsHost
     /// </summary>
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
 
-    private readonly Photino.NET.PhotinoWindow _window;
-    private readonly System.Threading.Timer _poll;
+    private readonly PhotinoWindow _window;
+    private readonly Timer _poll;
     private int _rescan;
 
-    public BindingsHost(Photino.NET.PhotinoWindow window)
+    public BindingsHost(PhotinoWindow window)
     {
         _window = window;
         // SendWebMessage is a GUI-thread call: hand each tick to the window.

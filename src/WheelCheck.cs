@@ -12,9 +12,9 @@ internal static class WheelCheck
     {
         try
         {
-            var file = System.IO.Path.Combine(Paths.User, "wheel.txt");
-            if (!System.IO.File.Exists(file)) return null;
-            var lines = System.IO.File.ReadAllLines(file).Select(l => l.Trim()).ToArray();
+            var file = Path.Combine(Paths.User, "wheel.txt");
+            if (!File.Exists(file)) return null;
+            var lines = File.ReadAllLines(file).Select(l => l.Trim()).ToArray();
             // A file that lacks a name or GUID line means no wheel was found, not null.
             if (lines.Length < 2 || lines[0].Length == 0) return new Result(false, "", "", false);
             // Force feedback counts only when a third line reads exactly "force feedback".
